@@ -19,6 +19,8 @@ namespace PureCleaner
             BackColor = Ui.Card;
             ForeColor = Ui.Fg;
             BorderStyle = BorderStyle.FixedSingle;
+            // 17 个类别排到 y = 436，超出面板高度：滚动才能看到并取消勾选后面的类别
+            AutoScroll = true;
         }
 
         internal void AddItem(string name, string tipText, ToolTip tipProvider)
@@ -71,12 +73,13 @@ namespace PureCleaner
         }
 
         /// <summary>
-        /// Only sets boxes to checked; boxes not in the list are left as they are. Indices out of
-        /// range are ignored, and null does nothing.
+        /// Leaves exactly the listed boxes checked; boxes not in the list are unchecked. Indices
+        /// out of range are ignored, and null does nothing.
         /// </summary>
         internal void SetChecked(int[] idxs)
         {
             if (idxs == null) { return; }
+            foreach (CheckBox cb in boxes) { cb.Checked = false; }
             foreach (int i in idxs)
             {
                 if (i >= 0 && i < boxes.Count)

@@ -64,6 +64,7 @@ namespace PureCleaner {
             string roaming = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
             string prog = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
             string windir = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+            if (windir.Length == 0) windir = Environment.GetEnvironmentVariable("windir") ?? "";  // Windows 也把该目录放在 %windir%
             var list = new List<CleanCategory>();
 
             list.Add(new CleanCategory {

@@ -482,9 +482,16 @@ namespace PureCleaner
             if (busy || closing) return;
             if (!AuthGate()) return;
             // 打开「内存清理」窗口：列出占内存的真实进程 + 「清理」按钮实际结束所选进程
+            long freed = 0;
             using (var dlg = new MemoryCleanForm())
+            {
                 dlg.ShowDialog(this);
+                freed = dlg.FreedBytes;
+            }
+            if (freed > 0) lastFreed = freed;
             RefreshMem();
+            // 释放了内存：表针呼吸约 1 秒（30 ms × 33 帧）后对准清理后测得的真实值
+            if (freed > 0) { memRealPct = gMem.Value; memAnimTicksLeft = 33; memAnimating = true; }
             procMon.RefreshData();
         }
 

@@ -129,9 +129,9 @@ namespace PureCleaner
         {
             try
             {
-                // The exact window title with the version is tried first, then the short title,
+                // The main window's title is tried first, then its title in auto-clean mode,
                 // then any WinForms window class as a last fallback.
-                string[] names = new string[] { "valmera · 本地清 W-V4.3.1", "valmera · 本地清" };
+                string[] names = new string[] { "晨曦·本地清 W-V4.3.1 (S001)", "晨曦·本地清 W-V4.3.1 (S001) [自动清理]" };
                 IntPtr hWnd = IntPtr.Zero;
                 foreach (string n in names)
                 {

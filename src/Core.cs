@@ -225,7 +225,7 @@ namespace PureCleaner {
 
         /// <summary>
         /// Resets only the scan fields. The clean counters are reset separately, in
-        /// CleanCategoryAtomic.
+        /// CleanCategoryAtomic and, for file lists, in MainForm's clean worker.
         /// </summary>
         internal static void ScanCategory(CleanCategory c) {
             c.Files.Clear(); c.Size = 0; c.Count = 0; c.Skipped = 0;

@@ -75,7 +75,7 @@ namespace PureCleaner
             Controls.Add(gm);
             machineEdit = new TextBox();
             machineEdit.Text = machine; machineEdit.ReadOnly = true;
-            machineEdit.SetBounds(16, 26, 400, 26);
+            machineEdit.SetBounds(16, 26, 306, 26);
             machineEdit.BackColor = Ui.Card; machineEdit.ForeColor = Ui.Fg;
             machineEdit.BorderStyle = BorderStyle.FixedSingle;
             gm.Controls.Add(machineEdit);

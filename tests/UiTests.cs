@@ -96,6 +96,42 @@ namespace PureCleaner.Tests
         }
 
         [Fact]
+        public void CleanWorkerCountsOnlyThisClean()
+        {
+            using (MainForm f = new MainForm())
+            {
+                List<CleanCategory> cats = Field<List<CleanCategory>>(f, "categories");
+                int idx = cats.FindIndex(c => c.Name == "用户临时文件 (Temp)");
+                CleanCategory temp = cats[idx];
+                Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "old"));
+                File.WriteAllBytes(Path.Combine(Path.GetTempPath(), "old", "a.tmp"), new byte[5000]);
+                Cleaner.ScanCategory(temp);
+                foreach (string file in temp.Files.ToArray()) Cleaner.CleanFile(file, temp);  // an earlier clean
+                Assert.True(temp.Deleted > 0);
+
+                File.WriteAllBytes(Path.Combine(Path.GetTempPath(), "b.tmp"), new byte[1000]);
+                Cleaner.ScanCategory(temp);
+                var args = new System.ComponentModel.DoWorkEventArgs(new[] { idx });
+                typeof(MainForm).GetMethod("CleanWorker_DoWork", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(f, new object[] { new System.ComponentModel.BackgroundWorker(), args });
+                Assert.Equal(temp.Files.Count, temp.Deleted);
+                Assert.Equal(temp.Size, temp.DeletedSize);
+                Assert.Equal(temp.Size, (long)((object[])args.Result)[1]);
+            }
+        }
+
+        [Fact]
+        public void MailButtonIsNotCoveredByTheMachineCode()
+        {
+            using (AuthForm f = new AuthForm())
+            {
+                Control box = Field<TextBox>(f, "machineEdit").Parent;
+                foreach (Control b in box.Controls)
+                    if (b is Button) Assert.Same(b, box.GetChildAtPoint(new System.Drawing.Point(b.Left + 2, b.Top + b.Height / 2)));
+            }
+        }
+
+        [Fact]
         public void SetCheckedLeavesExactlyTheListedCategoriesChecked()
         {
             using (CategoryListPanel panel = new CategoryListPanel())

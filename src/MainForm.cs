@@ -793,10 +793,9 @@ namespace PureCleaner
                 else
                 {
                     int total2 = c.Files.Count;
-                    // The clean counters start from zero, as in CleanCategoryAtomic, so an empty
-                    // file list adds nothing to the running total.
+                    // The clean counters start from zero, as in CleanCategoryAtomic.
                     c.Skipped = 0; c.Deleted = 0; c.DeletedSize = 0; c.NoPerm = 0;
-                    if (total2 == 0) { deleted += c.DeletedSize; log.Add("[清理] " + c.Name + " 完成(无内容)"); continue; }
+                    if (total2 == 0) { log.Add("[清理] " + c.Name + " 完成(无内容)"); continue; }
                     int processed2 = 0;
                     while (processed2 < total2 && !closing)
                     {

@@ -325,6 +325,9 @@ namespace PureCleaner {
                                 string us = (string)sk.GetValue("UninstallString");
                                 if (!string.IsNullOrEmpty(icon) && icon.IndexOf("msiexec", StringComparison.OrdinalIgnoreCase) >= 0) continue;
                                 if (!string.IsNullOrEmpty(us) && us.IndexOf("msiexec", StringComparison.OrdinalIgnoreCase) >= 0) continue;
+                                // DisplayIcon may end in an icon index such as ",0".
+                                int comma = icon == null ? -1 : icon.LastIndexOf(','); int iconIndex;
+                                if (comma > 0 && int.TryParse(icon.Substring(comma + 1), out iconIndex)) icon = icon.Substring(0, comma);
                                 string check = null;
                                 string loc = (string)sk.GetValue("InstallLocation");
                                 if (!string.IsNullOrEmpty(loc)) check = loc;
@@ -469,9 +472,10 @@ namespace PureCleaner {
         }
 
         /// <summary>
-        /// Takes the quoted part, or everything before the first space. An unquoted path with
-        /// spaces, such as C:\Program Files\x.exe, becomes "C:\Program". With an unclosed quote,
-        /// the text up to the first space is returned with the quote still on it.
+        /// Takes the quoted part. Unquoted, it takes the first part ending at a space or at the end
+        /// that names an existing file, such as C:\Program Files\x.exe in "C:\Program Files\x.exe
+        /// /S", else everything before the first space. An unquoted result that is not a rooted
+        /// path, such as a bare name or text after an unclosed quote, gives null.
         /// </summary>
         internal static string ExtractExePath(string s) {
             if (string.IsNullOrEmpty(s)) return null;
@@ -481,7 +485,11 @@ namespace PureCleaner {
                 if (e > 0) return s.Substring(1, e - 1);
             }
             int sp = s.IndexOf(' ');
-            return sp > 0 ? s.Substring(0, sp) : s;
+            for (int i = sp; i > 0; i = s.IndexOf(' ', i + 1))
+                if (File.Exists(s.Substring(0, i))) return s.Substring(0, i);
+            string p = sp > 0 && !File.Exists(s) ? s.Substring(0, sp) : s;
+            // Windows finds a bare name through its search path, which is not checked here.
+            return Path.IsPathRooted(p) ? p : null;
         }
 
         internal static void CleanRegistryInvalid(CleanCategory c) {

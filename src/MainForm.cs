@@ -683,7 +683,7 @@ namespace PureCleaner
             if (!autoConfirm && MessageBox.Show(msg, "确认清理", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
 
             // 检测是否需要管理员权限
-            if (!autoConfirm && !IsAdmin() && totalItems > 0)
+            if (!autoConfirm && hasAdminOnly)
             {
                 string tip2 = "检测到需要管理员权限才能彻底清理的项目（Windows\\Temp、Windows.old、注册表、卸载残留等）。\n\n" +
                               "将以管理员身份重新启动并自动完成全部清理（仅本次，不驻留后台）。是否继续？";
@@ -692,11 +692,9 @@ namespace PureCleaner
                     // The selected indices are passed on the command line, so the elevated
                     // instance checks the same categories by index. This relies on BuildCategories
                     // returning the same order.
-                    RelaunchAsAdmin(sel);
-                    // Exit is called even if the elevated start was declined or failed, because
-                    // RelaunchAsAdmin swallows all exceptions.
-                    Application.Exit();
-                    return;
+                    // If the elevated start is declined or fails, this instance cleans with its
+                    // own rights instead.
+                    if (RelaunchAsAdmin(sel)) { Application.Exit(); return; }
                 }
             }
 
@@ -721,7 +719,7 @@ namespace PureCleaner
         }
 
         /// <summary>非管理员权限下，以管理员身份重新启动并直接带参数执行清理（本次，不留启动项）。</summary>
-        private void RelaunchAsAdmin(int[] idxs)
+        private bool RelaunchAsAdmin(int[] idxs)
         {
             try
             {
@@ -737,8 +735,9 @@ namespace PureCleaner
                     UseShellExecute = true
                 };
                 Process.Start(psi);
+                return true;
             }
-            catch { }
+            catch { return false; }
         }
 
         private void CleanWorker_DoWork(object sender, DoWorkEventArgs e)

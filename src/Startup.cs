@@ -202,8 +202,10 @@ namespace PureCleaner
                             // The value is re-read at toggle time rather than using the cached
                             // Command, so changes since the last scan are picked up. A vanished
                             // value counts as a failure.
-                            string content = k.GetValue(it.RegValueName) as string;
+                            string content = k.GetValue(it.RegValueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames) as string;
                             if (content == null) { fail++; continue; }
+                            // The value keeps its kind, so an expandable string stays expandable.
+                            RegistryValueKind kind = k.GetValueKind(it.RegValueName);
                             if (disable)
                             {
                                 if (it.RegValueName.IndexOf("XG_OFF_", StringComparison.OrdinalIgnoreCase) != 0)
@@ -213,7 +215,7 @@ namespace PureCleaner
                                     k.DeleteValue(it.RegValueName, false);
                                     // If an XG_OFF_ value with this name already exists, it is
                                     // overwritten.
-                                    k.SetValue("XG_OFF_" + it.RegValueName, content);
+                                    k.SetValue("XG_OFF_" + it.RegValueName, content, kind);
                                 }
                             }
                             else
@@ -222,7 +224,7 @@ namespace PureCleaner
                                 {
                                     string orig = it.RegValueName.Substring("XG_OFF_".Length);
                                     k.DeleteValue(it.RegValueName, false);
-                                    k.SetValue(orig, content);
+                                    k.SetValue(orig, content, kind);
                                 }
                             }
                             // This also counts as success when the item was already in the

@@ -143,6 +143,11 @@ namespace PureCleaner.Tests
             SetValues(Registry.CurrentUser, Uninstall + "\\MsiApp", "UninstallString", "MsiExec.exe /X{1}");
             SetValues(Registry.LocalMachine, "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\App Paths\\gone.exe", "", missing);
             SetValues(Registry.CurrentUser, "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", "Ghost", "\"" + missing + "\" -tray", "XG_OFF_Ghost", missing, "Live", present);
+            // Unquoted paths with spaces, an icon index and a bare program name are live entries.
+            string spaced = MakeFile(Path.Combine(Path.GetTempPath(), "My App", "app.exe"), 10);
+            SetValues(Registry.CurrentUser, Uninstall + "\\SpacedIcon", "DisplayIcon", spaced + ",0");
+            SetValues(Registry.LocalMachine, "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\App Paths\\spaced.exe", "", spaced);
+            SetValues(Registry.CurrentUser, "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", "Spaced", spaced + " -tray", "Bare", "app.exe -tray");
             CleanCategory c = Category("注册表无效项");
 
             Cleaner.ScanCategory(c);
@@ -156,11 +161,15 @@ namespace PureCleaner.Tests
             Assert.False(KeyExists(Registry.LocalMachine, "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\App Paths\\gone.exe"));
             Assert.True(KeyExists(Registry.CurrentUser, Uninstall + "\\LiveApp"));
             Assert.True(KeyExists(Registry.CurrentUser, Uninstall + "\\MsiApp"));
+            Assert.True(KeyExists(Registry.CurrentUser, Uninstall + "\\SpacedIcon"));
+            Assert.True(KeyExists(Registry.LocalMachine, "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\App Paths\\spaced.exe"));
             using (RegistryKey run = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run"))
             {
                 Assert.Null(run.GetValue("Ghost"));
                 Assert.NotNull(run.GetValue("XG_OFF_Ghost"));
                 Assert.NotNull(run.GetValue("Live"));
+                Assert.NotNull(run.GetValue("Spaced"));
+                Assert.NotNull(run.GetValue("Bare"));
             }
         }
 
@@ -174,6 +183,9 @@ namespace PureCleaner.Tests
             string home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
             SetValues(Registry.CurrentUser, Uninstall + "\\LeftOver", "InstallLocation", left, "UninstallString", "\"" + Path.Combine(left, "uninst.exe") + "\" /S");
             SetValues(Registry.CurrentUser, Uninstall + "\\Installed", "InstallLocation", kept, "UninstallString", uninst);
+            string spaced = Path.Combine(Path.GetTempPath(), "Apps", "My App");
+            string spacedUninst = MakeFile(Path.Combine(spaced, "uninst.exe"), 10);
+            SetValues(Registry.CurrentUser, Uninstall + "\\Spaced", "InstallLocation", spaced, "UninstallString", spacedUninst + " /S");
             // A folder holding special folders (the profile) is never residue, nor is an msiexec entry.
             SetValues(Registry.CurrentUser, Uninstall + "\\Profile", "InstallLocation", home, "UninstallString", Path.Combine(home, "none.exe"));
             SetValues(Registry.CurrentUser, Uninstall + "\\Msi", "InstallLocation", left, "UninstallString", "msiexec /x{2}");
@@ -189,6 +201,7 @@ namespace PureCleaner.Tests
             Assert.False(Directory.Exists(left));
             Assert.False(KeyExists(Registry.CurrentUser, Uninstall + "\\LeftOver"));
             Assert.True(File.Exists(uninst));
+            Assert.True(File.Exists(spacedUninst));
             Assert.True(KeyExists(Registry.CurrentUser, Uninstall + "\\Profile"));
             Assert.True(Directory.Exists(home));
         }

@@ -548,9 +548,8 @@ namespace PureCleaner {
         internal static void CleanCategoryAtomic(CleanCategory c) {
             c.Skipped = 0; c.Deleted = 0; c.DeletedSize = 0; c.NoPerm = 0;
             if (c.IsRecycleBin) {
-                // The flags are NOCONFIRMATION | NOPROGRESSUI | NOSOUND, so the bin is emptied
-                // without prompts. Any failure HRESULT is shown as one skip.
-                int hr = Native.SHEmptyRecycleBin(IntPtr.Zero, null, 0x00000001 | 0x00000002 | 0x00000004);
+                // The bin is emptied without prompts. Any failure HRESULT is shown as one skip.
+                int hr = Native.SHEmptyRecycleBin(IntPtr.Zero, null, Native.SHERB_NOCONFIRMATION | Native.SHERB_NOPROGRESSUI | Native.SHERB_NOSOUND);
                 if (hr != 0) c.Skipped = 1;
                 return;
             }

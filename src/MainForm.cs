@@ -685,9 +685,9 @@ namespace PureCleaner
             // 检测是否需要管理员权限
             if (!autoConfirm && hasAdminOnly)
             {
-                string tip2 = "检测到需要管理员权限才能彻底清理的项目（Windows\\Temp、Windows.old、注册表、卸载残留等）。\n\n" +
-                              "将以管理员身份重新启动并自动完成全部清理（仅本次，不驻留后台）。是否继续？";
-                if (MessageBox.Show(tip2, "需要管理员权限", MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
+                string adminPrompt = "检测到需要管理员权限才能彻底清理的项目（Windows\\Temp、Windows.old、注册表、卸载残留等）。\n\n" +
+                                     "将以管理员身份重新启动并自动完成全部清理（仅本次，不驻留后台）。是否继续？";
+                if (MessageBox.Show(adminPrompt, "需要管理员权限", MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
                 {
                     // The selected indices are passed on the command line, so the elevated
                     // instance checks the same categories by index. This relies on BuildCategories
@@ -791,25 +791,25 @@ namespace PureCleaner
                 }
                 else
                 {
-                    int total2 = c.Files.Count;
+                    int fileCount = c.Files.Count;
                     // The clean counters start from zero, as in CleanCategoryAtomic.
                     c.Skipped = 0; c.Deleted = 0; c.DeletedSize = 0; c.NoPerm = 0;
-                    if (total2 == 0) { log.Add("[清理] " + c.Name + " 完成(无内容)"); continue; }
-                    int processed2 = 0;
-                    while (processed2 < total2 && !closing)
+                    if (fileCount == 0) { log.Add("[清理] " + c.Name + " 完成(无内容)"); continue; }
+                    int processed = 0;
+                    while (processed < fileCount && !closing)
                     {
                         // Files are deleted in batches of at most 400, with one progress report
                         // per batch. For 1,000 files that gives batches of 400, 400 and 200.
-                        int batch2 = Math.Min(400, total2 - processed2);
-                        for (int i = 0; i < batch2; i++) { Cleaner.CleanFile(c.Files[processed2], c); processed2++; }
+                        int batch = Math.Min(400, fileCount - processed);
+                        for (int i = 0; i < batch; i++) { Cleaner.CleanFile(c.Files[processed], c); processed++; }
                         // The short sleep spaces out ReportProgress calls so the UI thread can
                         // repaint between them.
                         Thread.Sleep(6); // 让出 UI 线程，表针一格一格平滑上升
                         // Progress within a category adds this category's deleted bytes so far to
                         // the bytes from finished categories. The outer deleted total is only
                         // increased after the loop.
-                        long doneB2 = deleted + c.DeletedSize;
-                        double f = junkTotal > 0 ? (double)doneB2 / junkTotal : 0;
+                        long doneBytes = deleted + c.DeletedSize;
+                        double f = junkTotal > 0 ? (double)doneBytes / junkTotal : 0;
                         rep("正在清理: " + c.Name, Math.Min(frac(), f));
                     }
                     deleted += c.DeletedSize;
@@ -834,16 +834,16 @@ namespace PureCleaner
             var s = (object[])e.UserState;
             pbar.Value = e.ProgressPercentage;
             labelSummary.Text = (string)s[0];
-            long doneGB = (long)s[1];
+            long doneBytes = (long)s[1];
             // 垃圾表针动起来：实时上升至已清理比例
             if (junkTotal > 0)
             {
-                junkRealPct = doneGB * 100.0 / junkTotal;
+                junkRealPct = doneBytes * 100.0 / junkTotal;
                 junkAnimating = true;
                 gJunk.CenterColor = Ui.Amber;
                 gJunk.Value = junkRealPct;
-                gJunk.CenterBig = "已清理 " + Cleaner.Fmt(doneGB);
-                gJunk.CenterSub1 = "剩余约 " + Cleaner.Fmt(Math.Max(0, junkTotal - doneGB));
+                gJunk.CenterBig = "已清理 " + Cleaner.Fmt(doneBytes);
+                gJunk.CenterSub1 = "剩余约 " + Cleaner.Fmt(Math.Max(0, junkTotal - doneBytes));
                 gJunk.Invalidate();
             }
         }

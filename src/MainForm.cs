@@ -150,8 +150,8 @@ namespace PureCleaner
                 else listLog.Items.Add("[授权] 免费软件：首次使用请领取免费注册码（一年注册一次）");
             }
             catch { }
-            // ★ 启动完成后自动扫描（2 秒延迟）
-            autoScanTimer = new System.Windows.Forms.Timer();
+            // 启动完成后自动扫描（2 秒延迟）
+            autoScanTimer = new Timer();
             autoScanTimer.Interval = 2000;
             // One-shot timer: it stops itself on the first tick.
             autoScanTimer.Tick += (s2, e2) =>
@@ -175,7 +175,7 @@ namespace PureCleaner
             }
         }
 
-        private System.Windows.Forms.Timer autoScanTimer;
+        private Timer autoScanTimer;
 
         // ---------- 系统与环境信息 ----------
         /// <summary>获取操作系统类型（Windows 10 / Windows 11 等）</summary>
@@ -748,9 +748,8 @@ namespace PureCleaner
             // The pacing budget is CleanPaceMs in milliseconds, so a run lasts at least about 12
             // seconds even when deletion finishes sooner; the loop at the end fills the remaining
             // time.
-            const long BUDGET = CleanPaceMs;
             var sw = Stopwatch.StartNew();
-            Func<double> frac = () => { double f = sw.ElapsedMilliseconds / (double)BUDGET; return f > 1 ? 1 : f; };
+            Func<double> frac = () => { double f = sw.ElapsedMilliseconds / (double)CleanPaceMs; return f > 1 ? 1 : f; };
             // 进度只进不退：取时间节奏与真实清理量中较小者推进
             double curFrac = 0;
             // Progress never moves backwards: any fraction below the last reported one is raised
@@ -819,7 +818,7 @@ namespace PureCleaner
             }
 
             // 节奏：按时间推满进度，凑足清理总时长
-            while (sw.ElapsedMilliseconds < BUDGET && !closing)
+            while (sw.ElapsedMilliseconds < CleanPaceMs && !closing)
             {
                 rep("正在整理…", frac());
                 Thread.Sleep(50);

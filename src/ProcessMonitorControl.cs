@@ -147,11 +147,10 @@ namespace PureCleaner
                 // Used percentage of physical memory, e.g. 16 GB total with 4 GB available gives
                 // 75. A zero total yields 0 rather than dividing by zero; if the call fails the
                 // previous value stays.
-                totalMemPct = m.ullTotalPhys == 0 ? 0 : (double)(m.ullTotalPhys - m.ullAvailPhys) * 100.0 / m.ullTotalPhys;
+                totalMemPct = m.ullTotalPhys == 0 ? 0 : (m.ullTotalPhys - m.ullAvailPhys) * 100.0 / m.ullTotalPhys;
             }
             List<ProcRow> all = new List<ProcRow>();
-            Process[] ps = Process.GetProcesses();
-            foreach (Process p in ps)
+            foreach (Process p in Process.GetProcesses())
             {
                 // Reading a process that has exited or is denied throws; such processes are
                 // skipped so one failure does not abort the whole refresh.
@@ -244,7 +243,7 @@ namespace PureCleaner
             if (totalD == 0) { return 0; }
             // Share of busy time since the last call, e.g. 300 busy out of 1000 total units gives
             // 30.
-            return (double)busyD * 100.0 / (double)totalD;
+            return busyD * 100.0 / totalD;
         }
 
         protected override void OnPaint(PaintEventArgs e)
@@ -304,7 +303,7 @@ namespace PureCleaner
                     }
                     // Bars are scaled against the largest row, which fills 116 pixels; a minimum
                     // of 2 keeps small ones visible.
-                    int barW = (int)((double)r.Mem / (double)maxMem * 116.0);
+                    int barW = (int)((double)r.Mem / maxMem * 116.0);
                     if (barW < 2) { barW = 2; }
                     using (SolidBrush bb = new SolidBrush(r.Color))
                     {

@@ -664,18 +664,18 @@ namespace PureCleaner
             if (busy || closing) return;
             if (!AuthGate()) return;
             int[] sel = catPanel.CheckedIndices(); long total = 0; int totalItems = 0;
-            var names = new StringBuilder(); var empty = new StringBuilder(); bool hasRecycle = false; bool hasAdminOnly = false;
+            var names = new StringBuilder(); var adminOnlyNames = new StringBuilder(); bool hasRecycle = false; bool hasAdminOnly = false;
             foreach (int idx in sel)
             {
                 var c = categories[idx]; total += c.Size; totalItems += c.Count; names.Append("  · ").Append(c.Name).AppendLine();
                 if (c.IsRecycleBin) hasRecycle = true;
-                if (c.NeedAdmin && !IsAdmin() && c.Size > 0) { empty.Append("  · ").Append(c.Name).AppendLine(); hasAdminOnly = true; }
+                if (c.NeedAdmin && !IsAdmin() && c.Size > 0) { adminOnlyNames.Append("  · ").Append(c.Name).AppendLine(); hasAdminOnly = true; }
             }
             // The recycle bin is allowed through with zero scanned items because it is emptied as
             // a whole, not file by file.
             if (totalItems == 0 && !hasRecycle) { MessageBox.Show("所选类别没有扫描到可清理的内容，请先扫描。", "提示", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
             string msg = "将清理 " + totalItems + " 项文件，预计释放 " + Cleaner.Fmt(total) + "。\n\n涉及类别:\n" + names.ToString() +
-                (hasAdminOnly ? "\n⚠ 以下类别需要管理员权限，当前普通权限下无法删除：\n" + empty.ToString() + "\n" : "") +
+                (hasAdminOnly ? "\n⚠ 以下类别需要管理员权限，当前普通权限下无法删除：\n" + adminOnlyNames.ToString() + "\n" : "") +
                 (hasRecycle ? "\n注意：回收站将被清空！\n" : "") +
                 "\n清理过程约 " + (CleanPaceMs/1000) + " 秒，请欣赏指针工作的样子 😊\n正在被程序使用的文件会自动跳过。确定继续吗？";
             // With autoConfirm set, both confirmation dialogs are skipped and the admin relaunch
